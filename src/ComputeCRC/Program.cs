@@ -412,8 +412,8 @@ namespace ComputeCRC
                 if (targetType == UCtrlTargetTypes.PIC32)
                 {
                     // Convert PIC32 region addresses to physical addresses.
-                    x.addresses.StartAddress = Targets.PIC32.ConvertToPhysicalAddress(x.addresses.StartAddress);
-                    x.addresses.EndAddress = Targets.PIC32.ConvertToPhysicalAddress(x.addresses.EndAddress);
+                    x.addresses.StartAddress = Archangel.Diagnostics.Targets.PIC32.ConvertToPhysicalAddress(x.addresses.StartAddress);
+                    x.addresses.EndAddress = Archangel.Diagnostics.Targets.PIC32.ConvertToPhysicalAddress(x.addresses.EndAddress);
                 }
 
                 Console.WriteLine("Region " + x.crcNum.ToString() + " Start Address: 0x" + x.addresses.StartAddress.ToString("X"));

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Archangel.Diagnostics.Targets;
-using Archangel.Diagnostics.Targets.PIC32;
+using static Archangel.Diagnostics.Targets.PIC32;
 
 namespace Archangel.Diagnostics.Mem
 {
