@@ -126,7 +126,7 @@ namespace ComputeCRC
             }
             catch
             {
-                Console.WriteLine("Error-- Specified target type \"" + targetType.ToString() + "\" is invalid.\nExiting...\n");
+                Console.WriteLine("Error-- Specified target type \"" + opts.targetType + "\" is invalid.\nExiting...\n");
                 return;
             }
 
@@ -146,7 +146,7 @@ namespace ComputeCRC
                 }
                 catch
                 {
-                    Console.WriteLine("Error-- Specified microcontroller  \"" + pic32deviceID.ToString() + "\" is invalid.\nExiting...\n");
+                    Console.WriteLine("Error-- Specified microcontroller  \"" + opts.ucPartNum + "\" is invalid.\nExiting...\n");
                     return;
                 }
             }
@@ -189,7 +189,7 @@ namespace ComputeCRC
             }
             else
             {
-                Console.WriteLine("Error-- Format of CRC key invalid: " + opts.CRCseed + "\n");
+                Console.WriteLine("Error-- Format of CRC seed invalid: " + opts.CRCseed + "\n");
                 return;
             }
 
@@ -285,9 +285,8 @@ namespace ComputeCRC
                      hexFileOut = opts.HexOut;
                      
                      // The directory must already exist; it is never created. A bare file name
-                     // with no directory gives an empty directory name, which Directory.Exists
-                     // treats as missing.
-                     if (Directory.Exists(Path.GetDirectoryName(hexFileOut)))
+                     // is saved in the current directory, the directory of its full path.
+                     if (Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(hexFileOut))))
                      {
                         string ext = Path.GetExtension(hexFileOut);
                         if (ext != ".hex" && ext != ".HEX")
@@ -312,7 +311,7 @@ namespace ComputeCRC
                     if (temp == "")
                     { hexFileOut = temp2; }
                     else
-                    { hexFileOut = temp + "\\" + temp2; }
+                    { hexFileOut = Path.Combine(temp, temp2); }
 
                 }
             }
@@ -618,7 +617,7 @@ namespace ComputeCRC
                         if (crcClass.addresses.EndAddress % 2 == 0) 
                         {
                             crcClass.addresses.EndAddress = (uint)(crcClass.addresses.EndAddress + 1);
-                            Console.WriteLine("WARNING: Even address specified for section 1 ending address,\nrounding up to next address to remain on instruction boundary.");
+                            Console.WriteLine("WARNING: Even address specified for section " + crcClass.crcNum.ToString() + " ending address,\nrounding up to next address to remain on instruction boundary.");
                         }
 
                         UInt32 startAddr = (crcClass.addresses.StartAddress - x.StartAddress)*x.BytesPerAddress;

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
 
 namespace ComputeCRC.Tests
 {
@@ -32,6 +34,16 @@ namespace ComputeCRC.Tests
                 process.WaitForExit();
                 return output;
             }
+        }
+
+        /// <summary>
+        /// The CRC that the program printed for one region.
+        /// </summary>
+        public static UInt32 PrintedCrc(string output, int region)
+        {
+            Match match = Regex.Match(output, "CRC for region " + region + ": 0x([0-9A-F]+)");
+            Assert.True(match.Success, output);
+            return UInt32.Parse(match.Groups[1].Value, NumberStyles.HexNumber);
         }
 
         /// <summary>
