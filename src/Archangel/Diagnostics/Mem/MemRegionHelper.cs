@@ -173,12 +173,12 @@ namespace Archangel.Diagnostics.Mem
                 return false;
             }
 
-            // The length is counted in address units, inclusive. The same address is read from
-            // both lists, so both lists must use the same addressing.
+            // The length is a byte count: the inclusive address range times BytesPerAddress. The
+            // same address is read from both lists, so both lists must use the same addressing.
             byte[] bytes1 = memRegions1[memRegionIndex1].GetData(addrsToVerify.StartAddress, 
-                (addrsToVerify.EndAddress - addrsToVerify.StartAddress + 1));
+                (addrsToVerify.EndAddress - addrsToVerify.StartAddress + 1) * memRegions1[memRegionIndex1].BytesPerAddress);
             byte[] bytes2 = memRegions2[memRegionIndex2].GetData(addrsToVerify.StartAddress, 
-                (addrsToVerify.EndAddress - addrsToVerify.StartAddress + 1));
+                (addrsToVerify.EndAddress - addrsToVerify.StartAddress + 1) * memRegions2[memRegionIndex2].BytesPerAddress);
 
             if (bytes1.SequenceEqual(bytes2) == false)           
             {
