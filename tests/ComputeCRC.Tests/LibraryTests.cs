@@ -33,8 +33,11 @@ namespace ComputeCRC.Tests
         {
             string dir = ProgramRunner.NewWorkDir();
             List<MemRegion> regions = PIC32Regions();
+            List<string> withStartRecord = File.ReadAllLines(Path.Combine(dir, "p32.hex")).ToList();
+            withStartRecord.Insert(withStartRecord.Count - 1, ":040000059D0000005A");
+            File.WriteAllLines(Path.Combine(dir, "start.hex"), withStartRecord);
 
-            I32Hex.ImportFile(Path.Combine(dir, "p32.hex"), regions);
+            I32Hex.ImportFile(Path.Combine(dir, "start.hex"), regions);
             I32Hex.ExportFile(Path.Combine(dir, "out.hex"), regions);
 
             string[] expected = File.ReadAllLines(Path.Combine(dir, "p32.hex")).Select(line => line.ToLower()).ToArray();
@@ -84,6 +87,7 @@ namespace ComputeCRC.Tests
             region.SetImportedStateAcrossAddrSpanToTrue(0x10, 0x11);
 
             Assert.Equal(new byte[] { 1, 2, 3, 0 }, region.GetData(6, 4));
+            Assert.Equal(0x00030201u, region.Get32bitWord(6));
             Assert.Equal(new byte[] { 1, 2, 3, 0 }, region.Data.Skip(12).Take(4).ToArray());
             Assert.Equal(Enumerable.Range(0, 0x200).Select(i => (i >= 12 && i < 16) || (i >= 0x20 && i < 0x24)), region.IsDataImportedatAddress);
             Assert.Throws<ArgumentOutOfRangeException>(() => region.SetData(0xFF, new byte[] { 1, 2, 3, 0 }, 4));
@@ -128,12 +132,15 @@ namespace ComputeCRC.Tests
             string dir = ProgramRunner.NewWorkDir();
             List<MemRegion> pic32 = PIC32Regions();
             List<MemRegion> dsPIC30 = DsPIC30ProgramRegion();
+            MemRegion fullToItsEnd = new MemRegionPIC24dsPIC30("Flash", 0, 8, MemRegionPIC24dsPIC30.RegionTypes.ProgramFlashMemory);
+            fullToItsEnd.SetImportedStateAcrossAddrSpanToTrue(0x0, 0x7);
 
             I32Hex.ImportFile(Path.Combine(dir, "p32.hex"), pic32);
             I32Hex.ImportFile(Path.Combine(dir, "ds.hex"), dsPIC30);
 
             Assert.Equal(new[] { Pair(0x1D000000, 0x1D00003F) }, MemRegionHelper.GetListOfAllUsedMemoryAreas(pic32));
             Assert.Equal(new[] { Pair(0x0, 0xF) }, MemRegionHelper.GetListOfAllUsedMemoryAreas(dsPIC30));
+            Assert.Equal(new[] { Pair(0x0, 0x7) }, MemRegionHelper.GetListOfAllUsedMemoryAreas(fullToItsEnd));
             Assert.Equal(5, MemRegionHelper.DetermineMemoryRegion(0x1D000000, 0x1D00003F, pic32));
             Assert.Equal(2, MemRegionHelper.DetermineMemoryRegion(0x1FC10100, 0x1FC10103, pic32));
             Assert.Equal(-1, MemRegionHelper.DetermineMemoryRegion(0x1FC0FFFC, 0x1FC10003, pic32));
@@ -152,7 +159,7 @@ namespace ComputeCRC.Tests
         {
             PIC32.CreatePIC32memRegionsByDevID(part, out List<MemRegion> regions);
 
-            Assert.Equal(new UInt32[] { 0x1FC00000, 0x1FC10000, 0x1FC10100, 0x1FC20000, 0x1FC30000, 0x1D000000 }, regions.Select(region => region.StartAddress));
+            Assert.Equal(new UInt32[] { 0x1FC00000, 0x1FC0FF00, 0x1FC10000, 0x1FC20000, 0x1FC30000, 0x1D000000 }, regions.Select(region => region.StartAddress));
             Assert.Equal(flashSize, regions[5].Size);
             Assert.Equal(0x1D000000 + flashSize / 2, ((MemRegionPIC32)regions[5]).UpperFlashRegion.StartAddress);
         }
@@ -188,11 +195,13 @@ namespace ComputeCRC.Tests
         {
             MemRegionPIC24dsPIC30 flash = new MemRegionPIC24dsPIC30("Flash", 0, 4, MemRegionPIC24dsPIC30.RegionTypes.ProgramFlashMemory);
             MemRegionPIC24dsPIC30 eeprom = new MemRegionPIC24dsPIC30("EEPROM", 0x7FF000, 4, MemRegionPIC24dsPIC30.RegionTypes.InternalEEPROM);
+            MemRegionPIC24dsPIC30 unitID = new MemRegionPIC24dsPIC30("UnitID", 0x8005C0, 4, MemRegionPIC24dsPIC30.RegionTypes.UnitID);
 
             Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF, 0x00, 0xFF, 0xFF, 0xFF, 0x00 }, flash.Data);
             Assert.Equal(DataWidth.TwentyFourBit, flash.DataWidth);
             Assert.Equal(new byte[] { 0xFF, 0xFF, 0x00, 0x00, 0xFF, 0xFF, 0x00, 0x00 }, eeprom.Data);
             Assert.Equal(DataWidth.SixteenBit, eeprom.DataWidth);
+            Assert.NotEqual(0, unitID.MaxReadBlocksPerPacket);
         }
     }
 }

@@ -188,6 +188,9 @@ namespace Archangel.Diagnostics.IntelHex
                         extendedLinearAddress = UInt32.Parse(curLineOriginalStr.Substring(9, 4),
                             System.Globalization.NumberStyles.HexNumber);
                         break;
+                    case RecordTypes.StartLinearAddress:
+                        // The program's entry point holds no memory data, so nothing is stored
+                        break;
                     default:
                         throw new OperationCanceledException("Unexpected record type on line " + lineCount.ToString() + 
                             ". HEX file is invalid/corrupted.");

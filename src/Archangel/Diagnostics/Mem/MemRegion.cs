@@ -149,7 +149,7 @@ namespace Archangel.Diagnostics.Mem
 			}
 			else if (this.DataWidth == DataWidth.ThirtyTwoBit || this.DataWidth == DataWidth.TwentyFourBit)
 			{
-				minimumAddressIncrement = 4;
+				minimumAddressIncrement = 4 / this.BytesPerAddress;
 			}
 			else
 			{
@@ -192,7 +192,7 @@ namespace Archangel.Diagnostics.Mem
 			}
 			else if (this.DataWidth == DataWidth.ThirtyTwoBit || this.DataWidth == DataWidth.TwentyFourBit)
 			{
-				minimumAddressIncrement = 4;
+				minimumAddressIncrement = 4 / this.BytesPerAddress;
 			}
 			else
 			{

@@ -86,16 +86,16 @@ namespace Archangel.Diagnostics.Mem
             bool addrRangeFound = false;
             uint startAddr = 0;
 
-            // A run that reaches the last byte is closed at i = Length - 1, not at Length. Its end
-            // is therefore computed from the last index rather than one past it.
-            for (uint i = 0; i < addrStatus.Length; i++)
+            // A run that reaches the last byte is closed at i = Length, one past it, and is not
+            // widened beyond the region.
+            for (uint i = 0; i <= addrStatus.Length; i++)
             {
-                if ((addrStatus[i]) && (addrRangeFound == false))
+                if ((i < addrStatus.Length) && (addrStatus[i]) && (addrRangeFound == false))
                 {
                     startAddr = i;
                     addrRangeFound = true;
                 }
-                else if (((addrStatus.Length - 1) == i) || (addrStatus[i] == false))
+                else if ((addrStatus.Length == i) || (addrStatus[i] == false))
                 {
                     if (addrRangeFound)
                     {
@@ -107,7 +107,7 @@ namespace Archangel.Diagnostics.Mem
                         // Rounds the exclusive end index up to a multiple of the data width. For
                         // example, with a 4-byte width a run ending before index 6 gives endAddr
                         // 7, so the last partial word is included whole.
-                        if (remainder != 0)
+                        if ((remainder != 0) && (i < addrStatus.Length))
                         {
                             numTopBytesToAdd = (uint)memRegion.DataWidth - remainder;
                             endAddr = (i + numTopBytesToAdd) - 1;

@@ -178,6 +178,7 @@ namespace Archangel.Diagnostics.Mem
                     BytesPerReadBlock = (ushort)2;
 
                     MaxWriteBlocksPerPacket = (ushort)0; // We don't write to the ID
+                    MaxReadBlocksPerPacket = (ushort)128;
 
                     // Set all unit ID region to 0xFF default, upper 16 bits of each 4-byte word are 0x00
                     this.Data = Enumerable.Repeat((byte)0xFF, (int)this.Size * this.BytesPerAddress).ToArray();

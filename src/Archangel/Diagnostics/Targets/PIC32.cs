@@ -208,13 +208,13 @@ namespace Archangel.Diagnostics.Targets
 				{
 					subfamilyToBuild = PIC32.Subfamily.PIC32MZ;
 					// The boot regions are added in ascending address order. For example,
-					// 0x1fc00000 + 0xff00 ends at 0x1fc0ffff minus 0x100, which leaves room for
-					// the config space at 0x1fc10000.
+					// 0x1fc00000 + 0xff00 ends at 0x1fc0feff, which leaves room for the config
+					// space at 0x1fc0ff00.
 					memRegions.Add(new MemRegionPIC32("LowerBootAlias1_Physical", 0x1fc00000, 0xff00u, MemRegionPIC32.RegionTypes.BootFlashMemory, subfamilyToBuild));
-					// This runs 0x1fc10000..0x1fc100ff, so LowerBootAlias2 starts right after it
-					// at 0x1fc10100.
-					memRegions.Add(new MemRegionPIC32("BootConfigSpace1_Physical", 0x1fc10000, 0x100u, MemRegionPIC32.RegionTypes.BootFlashMemory, subfamilyToBuild));
-					memRegions.Add(new MemRegionPIC32("LowerBootAlias2_Physical", 0x1fc10100, 0x4000u, MemRegionPIC32.RegionTypes.BootFlashMemory, subfamilyToBuild));
+					// This runs 0x1fc0ff00..0x1fc0ffff, so LowerBootAlias2 starts right after it
+					// at 0x1fc10000.
+					memRegions.Add(new MemRegionPIC32("BootConfigSpace1_Physical", 0x1fc0ff00, 0x100u, MemRegionPIC32.RegionTypes.BootFlashMemory, subfamilyToBuild));
+					memRegions.Add(new MemRegionPIC32("LowerBootAlias2_Physical", 0x1fc10000, 0x4000u, MemRegionPIC32.RegionTypes.BootFlashMemory, subfamilyToBuild));
 					// The upper boot layout repeats the lower one 0x20000 higher, but has no
 					// config space entry of its own.
 					memRegions.Add(new MemRegionPIC32("UpperBootAlias1_Physical", 0x1fc20000, 0xff00u, MemRegionPIC32.RegionTypes.BootFlashMemory, subfamilyToBuild));
