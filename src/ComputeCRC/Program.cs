@@ -194,7 +194,7 @@ namespace ComputeCRC
             }
 
             // Check #1
-            if (opts.storeCRCrevOrder1.Length == 1)
+            if (opts.storeCRCrevOrder1.Length == 1 && char.IsAsciiDigit(opts.storeCRCrevOrder1[0]))
             {
                 UInt32 storeCRCrevOrder1 = UInt32.Parse(opts.storeCRCrevOrder1.Substring(0, 1));
                 
@@ -213,7 +213,7 @@ namespace ComputeCRC
             }
 
             // Check #2
-            if (opts.storeCRCrevOrder2.Length == 1)
+            if (opts.storeCRCrevOrder2.Length == 1 && char.IsAsciiDigit(opts.storeCRCrevOrder2[0]))
             {
                 UInt32 storeCRCrevOrder2 = UInt32.Parse(opts.storeCRCrevOrder2.Substring(0, 1));
 
@@ -232,7 +232,7 @@ namespace ComputeCRC
             }
 
             // Check #3
-            if (opts.storeCRCrevOrder3.Length == 1)
+            if (opts.storeCRCrevOrder3.Length == 1 && char.IsAsciiDigit(opts.storeCRCrevOrder3[0]))
             {
                 UInt32 storeCRCrevOrder3 = UInt32.Parse(opts.storeCRCrevOrder3.Substring(0, 1));
 
@@ -524,7 +524,7 @@ namespace ComputeCRC
                         dataEventAddr = r;
                         dataEventFound = true;
                     }
-                    else if (r == (dataLocationsThatAreImported.Length - 1) || dataLocationsThatAreImported[r] == false)
+                    if (r == (dataLocationsThatAreImported.Length - 1) || dataLocationsThatAreImported[r] == false)
                     {
                         if (dataEventFound == true)
                         {
@@ -580,7 +580,7 @@ namespace ComputeCRC
 
 
                 }
-                catch 
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
                     throw new  Exception("HEX File could not be deleted.\nExiting...");
                 }
