@@ -302,16 +302,16 @@ namespace ComputeCRC
                 }
                 else
                 {
-                    string temp = Path.GetDirectoryName(hexFileIn);
-                    string temp2 = Path.GetFileNameWithoutExtension(hexFileIn) + ".wCRC.hex";
+                    string hexFileInDirectory = Path.GetDirectoryName(hexFileIn);
+                    string hexFileOutName = Path.GetFileNameWithoutExtension(hexFileIn) + ".wCRC.hex";
 
                     // When HexIn has no directory part, the output file is written next to it in
                     // the current directory, named with the input's base name followed by
                     // .wCRC.hex.
-                    if (temp == "")
-                    { hexFileOut = temp2; }
+                    if (hexFileInDirectory == "")
+                    { hexFileOut = hexFileOutName; }
                     else
-                    { hexFileOut = Path.Combine(temp, temp2); }
+                    { hexFileOut = Path.Combine(hexFileInDirectory, hexFileOutName); }
 
                 }
             }
@@ -758,14 +758,14 @@ namespace ComputeCRC
                                                             case UCtrlTargetTypes.dsPIC30F:
 
                                                                 // Calculate nearest even number for automatic position of CRC in Flash.
-                                                                UInt32 crcSize = (UInt32)CRCsize / 8;
+                                                                UInt32 crcSizeInBytes = CRCsize / 8;
                                                                 
                                                                 // An odd byte count is rounded up so the subtraction
                                                                 // stays on an even address.
-                                                                if (crcSize % 2 != 0) //Check for odd byte size CRC
-                                                                    crcSize++;
+                                                                if (crcSizeInBytes % 2 != 0) //Check for odd byte size CRC
+                                                                    crcSizeInBytes++;
 
-                                                                address = (address + UInt32.Parse(partsOfLine[2].Substring(2, partsOfLine[2].Length - 2), System.Globalization.NumberStyles.HexNumber) - crcSize - 1);
+                                                                address = (address + UInt32.Parse(partsOfLine[2].Substring(2, partsOfLine[2].Length - 2), System.Globalization.NumberStyles.HexNumber) - crcSizeInBytes - 1);
 
                                                                 break;
                                                             case UCtrlTargetTypes.PIC32:
