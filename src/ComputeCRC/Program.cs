@@ -449,8 +449,7 @@ namespace ComputeCRC
 
                     // For PIC32 targets, the memory map comes entirely from the device ID checked
                     // in Main_PostParse. That is why an ID of 0 is rejected there.
-                    Archangel.Diagnostics.Targets.PIC32.CreatePIC32memRegionsByDevID(pic32deviceID, out List<MemRegion> targetPIC32MemRegion);
-                    targetMemRegions = targetPIC32MemRegion;
+                    Archangel.Diagnostics.Targets.PIC32.CreatePIC32memRegionsByDevID(pic32deviceID, out targetMemRegions);
                  
                     break;
                 default:
@@ -541,8 +540,8 @@ namespace ComputeCRC
                             // These lines turn byte indices back into device addresses by dividing
                             // by BytesPerAddress. Worked example with 2 bytes per address and
                             // bytes 4..9: the range is StartAddress+2 to StartAddress+4.
-                            uint validDataStartAddr = (uint)(x.StartAddress + (dataEventAddr / (x.BytesPerAddress)));
-                            uint validDataEndAddr = (uint)((x.StartAddress + ((endOfImportedData + 1) / (x.BytesPerAddress))) - 1);
+                            uint validDataStartAddr = x.StartAddress + (dataEventAddr / (x.BytesPerAddress));
+                            uint validDataEndAddr = (x.StartAddress + ((endOfImportedData + 1) / (x.BytesPerAddress))) - 1;
 
                             allValidRanges.Add(new AddressPair { StartAddress = validDataStartAddr, EndAddress = validDataEndAddr });
                         }
@@ -616,7 +615,7 @@ namespace ComputeCRC
                         // stored at EndAddress + 1, which is an even address.
                         if (crcClass.addresses.EndAddress % 2 == 0) 
                         {
-                            crcClass.addresses.EndAddress = (uint)(crcClass.addresses.EndAddress + 1);
+                            crcClass.addresses.EndAddress = crcClass.addresses.EndAddress + 1;
                             Console.WriteLine("WARNING: Even address specified for section " + crcClass.crcNum.ToString() + " ending address,\nrounding up to next address to remain on instruction boundary.");
                         }
 

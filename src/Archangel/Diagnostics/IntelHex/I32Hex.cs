@@ -132,7 +132,7 @@ namespace Archangel.Diagnostics.IntelHex
 
                 // For this program we will reference all addresses as 32-bit
                 uint dataAddress = 
-                    ((((uint)extendedLinearAddress << 16) & 0xFFFF0000) | ((uint)(curLineBytes[1] << 8) & 0x0000FF00) | 
+                    (((extendedLinearAddress << 16) & 0xFFFF0000) | ((uint)(curLineBytes[1] << 8) & 0x0000FF00) | 
                     (uint)(curLineBytes[2] & 0xFF)) / memRegions.ElementAt(0).BytesPerAddress;
                 
                 RecordTypes recordType = (RecordTypes)curLineBytes[3];

@@ -25,9 +25,9 @@ namespace Archangel.Diagnostics.Mem
 
             public pic24dsPIC30address(byte highByte, byte midByte, byte lowByte)
             {
-                Address = ((UInt32)((UInt32)highByte << 16) & 0xFF0000) |
-                            ((UInt32)((UInt32)midByte << 8) & 0x00FF00) |
-                            ((UInt32)((UInt32)lowByte << 0) & 0x0000FF);
+                Address = (((UInt32)highByte << 16) & 0xFF0000) |
+                            (((UInt32)midByte << 8) & 0x00FF00) |
+                            (((UInt32)lowByte << 0) & 0x0000FF);
             }
 
             public static implicit operator pic24dsPIC30address(uint x)
@@ -63,14 +63,14 @@ namespace Archangel.Diagnostics.Mem
             /// </summary>
             public UInt32 AsByteAddr()
             {
-                return (UInt32)Address * 2;
+                return Address * 2;
             }
 
             public UInt32 AsByteOffset(UInt32 memoryOffset)
             {
                 // Byte offset from the region base. The address must not be below memoryOffset, or
                 // the uint subtraction wraps.
-                return (UInt32)((Address - memoryOffset) * 2);
+                return (Address - memoryOffset) * 2;
             }
         }
 
@@ -174,11 +174,11 @@ namespace Archangel.Diagnostics.Mem
                 case RegionTypes.UnitID: // Read-only unit ID area, 16-bit words
                     this.DataWidth = DataWidth.SixteenBit;
                     // A write block size of zero means this region is never written.
-                    BytesPerWriteBlock = (ushort)0;
-                    BytesPerReadBlock = (ushort)2;
+                    BytesPerWriteBlock = 0;
+                    BytesPerReadBlock = 2;
 
-                    MaxWriteBlocksPerPacket = (ushort)0; // We don't write to the ID
-                    MaxReadBlocksPerPacket = (ushort)128;
+                    MaxWriteBlocksPerPacket = 0; // We don't write to the ID
+                    MaxReadBlocksPerPacket = 128;
 
                     // Set all unit ID region to 0xFF default, upper 16 bits of each 4-byte word are 0x00
                     this.Data = Enumerable.Repeat((byte)0xFF, (int)this.Size * this.BytesPerAddress).ToArray();
