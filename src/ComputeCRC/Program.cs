@@ -138,7 +138,7 @@ namespace ComputeCRC
 
                     // An ID of 0 is rejected as well, because 0 is the option's default and means
                     // no part was given.
-                    if (!Enum.IsDefined(typeof(PIC32devID), pic32deviceID) || pic32deviceID == 0)
+                    if (!Enum.IsDefined(typeof(PIC32devID), pic32deviceID) || pic32deviceID == PIC32devID.unknown)
                     {
                         Console.WriteLine("Error-- Specified microcontroller \"" + pic32deviceID.ToString() + "\" is invalid.\nExiting...\n");
                         return;
